@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Com.Zenretec.Platform.Protobuf.Dto.Input;
-using Com.Zenretec.Platform.Protobuf.Service.IikoEmployeeService;
+using static Com.Zenretec.Platform.Protobuf.Service.IikoEmployeeService;
 using Grpc.Core;
 using Resto.Front.Api;
 using ZenreTec.Plugin.Utils;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading;
@@ -15,12 +16,12 @@ namespace ZenreTec.Plugin.Services
         private readonly Ping _ping;
         private readonly string[] _hosts;
 
-        public NetworkCheckService()
+        public NetworkCheckService(IEnumerable<string> hosts = null)
         {
             LogUtils.LogDebug($"Initializing Network Checking Service");
 
             _ping = new Ping();
-            _hosts = new[]
+            _hosts = hosts?.ToArray() ?? new[]
             {
                 "ya.ru",
                 "google.com",

@@ -1,5 +1,5 @@
 using Com.Zenretec.Platform.Protobuf.Dto.Input;
-using Com.Zenretec.Platform.Protobuf.Service.SectionService;
+using static Com.Zenretec.Platform.Protobuf.Service.SectionService;
 using Google.Protobuf;
 using Google.Protobuf.WellKnownTypes;
 using ZenreTec.Plugin.Utils;

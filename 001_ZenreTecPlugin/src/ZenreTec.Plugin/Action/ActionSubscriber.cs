@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Com.Zenretec.Platform.Protobuf.Dto.Input;
 using Com.Zenretec.Platform.Protobuf.Dto.Output;
-using Com.Zenretec.Platform.Protobuf.Service.PlatformActionService;
+using static Com.Zenretec.Platform.Protobuf.Service.PlatformActionService;
 using Grpc.Core;
 using ZenreTec.Plugin.Action.Handlers;
 using ZenreTec.Plugin.Utils;

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ZenreTec.Plugin.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
@@ -24,5 +25,9 @@ namespace ZenreTec.Plugin.Config
 
         public string VtbTipsBaseUrl { get; set; } = "";
         public string VtbTipsCollectingId { get; set; } = "";
+
+        public List<string> NetworkCheckHosts { get; set; }
+
+        public int ReserveRevisionDebugPeriodSec { get; set; }
     }
 }

@@ -10,7 +10,6 @@ using ZenreTec.Plugin.Utils;
 using Newtonsoft.Json;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Brd;
-using Resto.Front.Api.Data.DataTransferObjects;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Organization.Sections;

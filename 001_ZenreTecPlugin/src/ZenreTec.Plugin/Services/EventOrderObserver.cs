@@ -7,7 +7,7 @@ namespace ZenreTec.Plugin.Services
 {
     public class EventOrderObserver : IObserver<EntityChangedEventArgs<IOrder>>
     {
-        private readonly PremiumBonusService premiumBonusService = new PremiumBonusService();
+        private readonly GetMeBackService getMeBackService = new GetMeBackService { Logger = new PluginLogger() };
 
         public void OnNext(EntityChangedEventArgs<IOrder> args)
         {
@@ -18,7 +18,12 @@ namespace ZenreTec.Plugin.Services
             {
                 if (ZenreTecPlugin.PremiumBonusAutoCheckinEnabled && order.Status == Resto.Front.Api.Data.Orders.OrderStatus.New)
                 {
-                    premiumBonusService.TryPremiumBonusCheckin(order);
+                    getMeBackService.TryCheckinAsync(order);
+                }
+
+                if (order.Status == Resto.Front.Api.Data.Orders.OrderStatus.Closed)
+                {
+                    getMeBackService.OnOrderClosed(order.Id);
                 }
 
                 ReserveOrderHandler.OnOrderChanged(order);

@@ -3,7 +3,7 @@ using System.IO;
 using Newtonsoft.Json;
 using ZenreTec.Plugin.Telemetry;
 using ZenreTec.Plugin.Utils;
-using Resto.Front.Api.PluginContext;
+using static Resto.Front.Api.PluginContext;
 
 namespace ZenreTec.Plugin.Services
 {

@@ -8,7 +8,7 @@ using ZenreTec.Plugin.Utils;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Organization.Sections;
-using Resto.Front.Api.PluginContext;
+using static Resto.Front.Api.PluginContext;
 
 namespace ZenreTec.Plugin.Services
 {

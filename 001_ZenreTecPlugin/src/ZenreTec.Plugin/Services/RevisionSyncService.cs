@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Com.Zenretec.Platform.Protobuf.Dto.Input;
-using Com.Zenretec.Platform.Protobuf.Service.BookingService;
+using static Com.Zenretec.Platform.Protobuf.Service.BookingService;
 using ZenreTec.Plugin.Telemetry;
 using ZenreTec.Plugin.Utils;
 using Google.Protobuf.WellKnownTypes;

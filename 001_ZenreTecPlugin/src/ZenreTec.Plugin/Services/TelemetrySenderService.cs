@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using Com.Zenretec.Platform.Protobuf.Dto.Input;
-using Com.Zenretec.Platform.Protobuf.Service.PluginManagementService;
+using static Com.Zenretec.Platform.Protobuf.Service.PluginManagementService;
 using Grpc.Core;
 using ZenreTec.Plugin.Telemetry;
 using ZenreTec.Plugin.Utils;

@@ -70,7 +70,7 @@ namespace ZenreTec.Plugin.Services
             var waiter = ResolveWaiter(order);
             Logger.LogDebug($"VTB Tips: resolved waiter {waiter?.Name} (ID: {waiter?.Id})");
 
-            var waiterHash = waiter != null ? VtbTipsGuidShortener.ShortenGuid(waiter.Id) : "";
+            var waiterHash = waiter != null ? TipsService.ShortenGuid(waiter.Id) : "";
             var tableNumber = order.Tables.FirstOrDefault()?.Number.ToString() ?? "";
             var amount = (int)(order.ResultSum * 100);
 

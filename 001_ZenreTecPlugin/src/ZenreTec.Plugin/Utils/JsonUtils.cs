@@ -5,7 +5,7 @@ namespace ZenreTec.Plugin.Utils
 {
     public static class JsonUtils
     {
-        public static string SerializeObject(object obj, Formatting formatting = Formatting.None)
+        public static string SerializeObject(this object obj, Formatting formatting = Formatting.None)
         {
             var settings = new JsonSerializerSettings
             {

@@ -12,7 +12,7 @@ namespace ZenreTec.Plugin.Utils
     /// </summary>
     public sealed class PermissionProbe
     {
-        public PermissionProbe(string name, Action action)
+        public PermissionProbe(string name, System.Action action)
         {
             Name = name;
             Action = action;
@@ -21,7 +21,7 @@ namespace ZenreTec.Plugin.Utils
         /// <summary>Human readable API name, used in logs only.</summary>
         public string Name { get; }
 
-        public Action Action { get; }
+        public System.Action Action { get; }
     }
 
     /// <summary>

@@ -14,7 +14,7 @@ namespace ZenreTec.Plugin.Services
             return e.GetType().Name + ": " + e.Message;
         }
 
-        public static bool Record(ICollection<string> errors, string call, Action read)
+        public static bool Record(ICollection<string> errors, string call, System.Action read)
         {
             try
             {

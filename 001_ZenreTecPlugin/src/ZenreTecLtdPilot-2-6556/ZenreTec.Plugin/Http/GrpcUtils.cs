@@ -1,14 +1,13 @@
 using System;
 using System.Collections.Generic;
 using Com.Zenretec.Platform.Protobuf.Dto.Input;
-using Com.Zenretec.Platform.Protobuf.Service.BookingService;
+using static Com.Zenretec.Platform.Protobuf.Service.BookingService;
 using ZenreTec.Plugin.Action.Handlers;
 using ZenreTec.Plugin.Api.Http.Reserve;
 using ZenreTec.Plugin.Exceptions;
 using ZenreTec.Plugin.Services;
 using ZenreTec.Plugin.Utils;
 using Resto.Front.Api.Data.Organization.Sections;
-using Resto.Front.Api.UI;
 
 namespace ZenreTec.Plugin.Http
 {

@@ -17,7 +17,7 @@ namespace ZenreTec.Plugin.Utils
     {
         #region Reserve
 
-        public static BookingInDtoV1 ToDto(IReserve reserve)
+        public static BookingInDtoV1 ToDto(this IReserve reserve)
         {
             var orders = CollectReserveOrders(reserve);
             return ToBookingDto(reserve, AggregateOrders(orders));
@@ -77,6 +77,29 @@ namespace ZenreTec.Plugin.Utils
         public static OrderInDtoV1 ToDtoPrepaid(IOrder order)
         {
             return ToDtoPrepaid(order, BuildCustomerIndex());
+        }
+
+        /// <summary>
+        /// Заказ с учётом предоплат; у пречека или закрытого заказа — с его позициями
+        /// </summary>
+        public static OrderInDtoV1 ToDtoPrepaidWithBillOrClosedItems(
+            this IOrder order,
+            IReadOnlyDictionary<Guid, List<IOrder>> customerIndex)
+        {
+            var dto = ToDtoPrepaid(order, customerIndex);
+            if (dto == null || (order.Status != OrderStatus.Bill && order.Status != OrderStatus.Closed))
+                return dto;
+
+            var originalId = ResolveOriginalOrderId(order, customerIndex);
+            foreach (var item in order.Items.OfType<IOrderProductItem>().Where(i => !i.Deleted))
+                dto.Items.Add(ToItemDto(item, originalId));
+
+            return dto;
+        }
+
+        public static IReadOnlyDictionary<Guid, List<IOrder>> BuildCustomerIndexForOrders(IEnumerable<IOrder> orders)
+        {
+            return BuildCustomerIndex(orders);
         }
 
         #endregion

@@ -1,0 +1,10 @@
+namespace ZenreTec.Plugin.Services
+{
+    public enum GetMeBackDiscoveryStatus
+    {
+        Ok,
+        Absent,
+        ConsentRefused,
+        DiscoveryFailed
+    }
+}
