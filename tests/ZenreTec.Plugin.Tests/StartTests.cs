@@ -1,0 +1,48 @@
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZenreTec.Plugin.Utils;
+using static ZenreTec.Plugin.Tests.Harness;
+
+namespace ZenreTec.Plugin.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void Start_brings_every_part_to_the_platform_and_Dispose_ends_with_the_final_telemetry_push()
+        {
+            var front = Front();
+            var plugin = new ZenreTecPlugin();
+
+            Assert.Equal("00000000-0000-0000-0001-000000000001", ZenreTecPlugin.HwId);
+            WaitFor("PlatformActionService/SubscribeV2", "keepAlive");
+            WaitFor("SectionService/UpdateSectionsV2", "Основной зал", "\"number\": 3");
+            WaitFor("SectionService/UploadSchemaFileV1", "\"info\"");
+            WaitFor("IikoEmployeeService/SynchronizeEmployeesV1", "Иван");
+            WaitFor("BookingService/SynchronizeV1", Reserve1.ToString(), Order1.ToString());
+            WaitFor("BookingService/InitializeRevisionSyncV1", "\"ordersRevision\": 1");
+            WaitFor("MenuService/GetMenuChecksumV1");
+            Until(() => Server.MenuChecksum == Services.MenuUploadService.Checksum.Of(
+                new Services.IikoMenuReader(front, () => System.DateTime.Now, NullLogger.Instance).Read().Menu));
+            Assert.Empty(front.Shown);
+
+            plugin.Dispose();
+
+            Assert.False(ZenreTecPlugin.CanRun);
+            WaitFor("PluginManagementService/PushTelemetryV1", "sender_sent");
+        }
+
+        [Fact]
+        public void Permission_probe_denied_at_start_is_shown_to_the_cashier_and_reported_to_the_platform()
+        {
+            var front = Front(data => data["deniedOperations"] = JObject.FromObject(new
+            {
+                TryGetClientByPhone = new { codes = new[] { "EDIT_CLIENTS" }, localNames = new[] { "Гости" } }
+            }));
+            var plugin = new ZenreTecPlugin();
+
+            WaitFor("PluginEventService/PushEventV1", PermissionUtils.PermissionDeniedCode);
+            Assert.Contains(front.Shown, m => m.Contains(PermissionUtils.InsufficientPermissionsMessage));
+            plugin.Dispose();
+        }
+    }
+}
