@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZenreTec.Plugin.Utils;
@@ -7,10 +10,13 @@ namespace ZenreTec.Plugin.Tests
 {
     public class StartTests
     {
+        /// <summary>The plugin's loops notice the stop within their wait (the event push waits up to 10 s).</summary>
+        private static void WaitForLoopsToEnd() => System.Threading.Thread.Sleep(11000);
+
         [Fact]
         public void Start_brings_every_part_to_the_platform_and_Dispose_ends_with_the_final_telemetry_push()
         {
-            var front = Front();
+            var front = Front(config: c => c["ExportDataOnStartup"] = true);
             var plugin = new ZenreTecPlugin();
 
             Assert.Equal("00000000-0000-0000-0001-000000000001", ZenreTecPlugin.HwId);
@@ -23,12 +29,14 @@ namespace ZenreTec.Plugin.Tests
             WaitFor("MenuService/GetMenuChecksumV1");
             Until(() => Server.MenuChecksum == Services.MenuUploadService.Checksum.Of(
                 new Services.IikoMenuReader(front, () => System.DateTime.Now, NullLogger.Instance).Read().Menu));
-            Assert.Empty(front.Shown);
+            Until(() => Directory.GetFiles(AppContext.BaseDirectory, "export-*.zip").Any());
 
             plugin.Dispose();
 
             Assert.False(ZenreTecPlugin.CanRun);
             WaitFor("PluginManagementService/PushTelemetryV1", "sender_sent");
+            WaitForLoopsToEnd();
+            Array.ForEach(Directory.GetFiles(AppContext.BaseDirectory, "export-*.zip"), File.Delete);
         }
 
         [Fact]
@@ -43,6 +51,7 @@ namespace ZenreTec.Plugin.Tests
             WaitFor("PluginEventService/PushEventV1", PermissionUtils.PermissionDeniedCode);
             Assert.Contains(front.Shown, m => m.Contains(PermissionUtils.InsufficientPermissionsMessage));
             plugin.Dispose();
+            WaitForLoopsToEnd();
         }
     }
 }

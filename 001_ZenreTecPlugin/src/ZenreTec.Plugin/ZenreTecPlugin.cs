@@ -43,7 +43,7 @@ namespace ZenreTec.Plugin
         public static int ReserveRevisionDebugPeriodSec { get; set; }
 
         /// <summary>Одна служба меню и для проверок по расписанию, и для запросов платформы.</summary>
-        public static MenuUploadService MenuUpload { get; private set; }
+        public static MenuUploadService MenuUpload { get; set; }
 
         private readonly CancellationTokenSource _subscription = new CancellationTokenSource();
         private readonly List<IDisposable> _notifications = new List<IDisposable>();
