@@ -88,13 +88,12 @@ namespace ZenreTec.Plugin
             _notifications.Add(PluginContext.Notifications.SubscribeOnBillChequePrinting(vtbTips.BuildBillCheque));
             _notifications.Add(PluginContext.Notifications.SubscribeOnCashChequePrinting(vtbTips.BuildCashCheque));
 
-            Task.Run(async () =>
+            Task.Run(() => Run("sections synchronization", () =>
             {
                 var sections = new SectionService();
-                await sections.SynchronizeSectionsAsync(3);
+                sections.SynchronizeSectionsAsync(3).Wait();
                 sections.UploadSchemaImagesAsync();
-            }).ContinueWith(t => LogUtils.LogError($"Sections synchronization failed: {t.Exception?.GetBaseException().Message}"),
-                TaskContinuationOptions.OnlyOnFaulted);
+            }));
             Task.Run(() => Run("employees synchronization", () => new IikoEmployeeSyncService(HwId).SyncEmployees()));
             Task.Run(() => Run("full synchronization", () => SynchronizeAll(revisionSync)));
             _revisionShadow = new Timer(_ => revisionSync.TryRunShadow(PluginRevisionSyncTriggerV1.Periodic),
