@@ -74,7 +74,7 @@ namespace ZenreTec.Plugin
             TelemetrySenderRun = true;
             LogUtils.LogInfo($"ZenreTec plugin starting: hwId {HwId}, platform {CoreAddress}");
 
-            Run("reserve-order links", () => ReserveOrderCachePersistence.Restore());
+            Run("reserve-order links", ReserveOrderCachePersistence.Restore);
             MenuUpload = MenuUploadService.CreateDefault();
 
             var revisionSync = new RevisionSyncService(HwId);

@@ -16,7 +16,6 @@ namespace ZenreTec.Plugin.Utils
         private class OrderLink
         {
             public Guid ReserveId;
-            public bool Removed;
             public HashSet<Guid> ItemIds = new HashSet<Guid>();
         }
 
@@ -34,7 +33,6 @@ namespace ZenreTec.Plugin.Utils
                 if (link == null || link.ReserveId != reserveId)
                     Links[order.Id] = link = new OrderLink { ReserveId = reserveId };
 
-                link.Removed = false;
                 link.ItemIds.UnionWith(order.Items.Select(item => item.Id));
 
                 if (!OrdersByReserve.TryGetValue(reserveId, out var orderIds))
@@ -88,8 +86,6 @@ namespace ZenreTec.Plugin.Utils
         {
             lock (SyncLock)
             {
-                if (Links.TryGetValue(orderId, out var link) && link.ReserveId == reserveId)
-                    link.Removed = true;
                 Detach(reserveId, orderId);
             }
         }

@@ -33,7 +33,7 @@ namespace ZenreTec.Plugin.Utils
         /// <summary>
         /// Читает сохранённые связи из внешних данных заказов
         /// </summary>
-        public static int Restore()
+        public static void Restore()
         {
             var restored = 0;
             foreach (var order in PluginContext.Operations.GetOrders(false, false))
@@ -46,7 +46,6 @@ namespace ZenreTec.Plugin.Utils
             }
 
             LogUtils.LogInfo($"Restored {restored} reserve-order links from orders external data");
-            return restored;
         }
     }
 }
