@@ -67,7 +67,6 @@ namespace Resto.Front.Api.Data.Brd
     public interface IPhone
     {
         string Value { get; }
-        bool IsMain { get; }
     }
 
     public class PhoneDto

@@ -41,17 +41,9 @@ namespace ZenreTec.Platform
         /// <summary>Checksum of the last menu accepted, "" before any.</summary>
         public string MenuChecksum { get; private set; } = "";
 
-        /// <summary>The last menu accepted, its parts joined.</summary>
-        public IikoMenuPartInDtoV1 Menu { get; private set; }
-
         public int? OrdersRevision { get; internal set; }
 
         public int? ReservesRevision { get; internal set; }
-
-        public IReadOnlyCollection<string> ImageChecksums
-        {
-            get { lock (_lock) return _imageChecksums.ToArray(); }
-        }
 
         public void Start()
         {
@@ -148,14 +140,13 @@ namespace ZenreTec.Platform
         }
 
         /// <summary>Keeps the menu when its checksum is new; false when it is the one held.</summary>
-        internal bool AcceptMenu(IikoMenuPartInDtoV1 menu)
+        internal bool AcceptMenu(string checksum)
         {
             lock (_lock)
             {
-                if (menu.Checksum == MenuChecksum)
+                if (checksum == MenuChecksum)
                     return false;
-                MenuChecksum = menu.Checksum;
-                Menu = menu;
+                MenuChecksum = checksum;
                 return true;
             }
         }

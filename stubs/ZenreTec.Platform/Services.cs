@@ -141,20 +141,17 @@ namespace ZenreTec.Platform
             IAsyncStreamReader<IikoMenuPartInDtoV1> requestStream, ServerCallContext context)
         {
             var parts = await s.ReadAll(requestStream, context, s.Authenticate(context));
-            var menu = new IikoMenuPartInDtoV1();
-            foreach (var part in parts)
-                menu.MergeFrom(part);
-            menu.Checksum = parts.FirstOrDefault()?.Checksum ?? "";
-            if (menu.Checksum == "")
+            var checksum = parts.FirstOrDefault()?.Checksum ?? "";
+            if (checksum == "")
             {
                 s.Print($"{PlatformServer.CallName(context)} refused: the first part carries no checksum (InvalidArgument)");
                 throw new RpcException(new Status(StatusCode.InvalidArgument, "the first part carries no checksum"));
             }
 
-            var result = s.AcceptMenu(menu)
+            var result = s.AcceptMenu(checksum)
                 ? MenuUploadResultOutDtoV1.Types.Result.Accepted
                 : MenuUploadResultOutDtoV1.Types.Result.Unchanged;
-            s.Print($"{PlatformServer.CallName(context)} {parts.Count} part(s), checksum {menu.Checksum}: {result}");
+            s.Print($"{PlatformServer.CallName(context)} {parts.Count} part(s), checksum {checksum}: {result}");
             return new MenuUploadResultOutDtoV1 { Result = result };
         }
     }

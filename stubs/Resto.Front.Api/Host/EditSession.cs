@@ -102,6 +102,6 @@ namespace Resto.Front.Api.Host
         }
 
         private static List<Phone> Phones(IEnumerable<PhoneDto> phones) =>
-            phones.Select(p => new Phone { Value = p.PhoneValue, IsMain = p.IsMain }).ToList();
+            phones.Select(p => new Phone { Value = p.PhoneValue }).ToList();
     }
 }

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Brd;
@@ -187,7 +188,8 @@ namespace Resto.Front.Api.Host
         public bool HasMenuImage { get; set; }
         public Guid? ScaleId { get; set; }
         public IProductScale Scale => H.Data.Scales.FirstOrDefault(s => s.Id == ScaleId);
-        public IProductTemplate Template => null;
+        public Guid? TemplateId { get; set; }
+        public IProductTemplate Template => TemplateId == null ? null : new ProductTemplate { Id = TemplateId.Value };
         public List<string> Barcodes { get; set; } = new List<string>();
         public IReadOnlyList<IBarcodeContainer> BarcodeContainers => Barcodes.Select(b => new Barcode { Value = b }).ToList();
         public List<Guid> DisabledSizeIds { get; set; } = new List<Guid>();
@@ -202,6 +204,10 @@ namespace Resto.Front.Api.Host
         {
             public string Value { get; set; }
             string IBarcodeContainer.Barcode => Value;
+        }
+
+        private class ProductTemplate : Entity, IProductTemplate
+        {
         }
     }
 
@@ -261,7 +267,6 @@ namespace Resto.Front.Api.Host
     public class Phone : IPhone
     {
         public string Value { get; set; }
-        public bool IsMain { get; set; }
     }
 
     public class Client : Entity, IClient, INewClientStub
@@ -346,11 +351,18 @@ namespace Resto.Front.Api.Host
         public DateTime? CookingFinishTime { get; set; }
         public TimeSpan? CookingTime => CookingFinishTime - CookingStartTime;
         public DateTime? ServeTime { get; set; }
-        public IOrderItemComment Comment => null;
+        [JsonProperty("comment")]
+        public string CommentText { get; set; }
+        public IOrderItemComment Comment => CommentText == null ? null : new ItemComment { Comment = CommentText };
         public Guid? GuestId { get; set; }
         public IOrderGuestItem Guest => H.Guest(GuestId);
         public Guid? WaiterId { get; set; }
         public IUser Waiter => H.Data.Users.FirstOrDefault(u => u.Id == WaiterId);
+
+        private class ItemComment : IOrderItemComment
+        {
+            public string Comment { get; set; }
+        }
     }
 
     public class Payment : Entity, IPaymentItem
