@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -9,7 +8,6 @@ using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Host;
 using Xunit;
-using ZenreTec.Plugin.Action;
 using ZenreTec.Plugin.Action.Handlers;
 using ZenreTec.Plugin.Api.Window;
 using ZenreTec.Plugin.Http;
@@ -19,10 +17,19 @@ using static ZenreTec.Plugin.Tests.Harness;
 
 namespace ZenreTec.Plugin.Tests
 {
-    /// <summary>The platform's actions, handled as the plugin's subscription hands them on.</summary>
-    public class ActionTests
+    /// <summary>The platform's actions, sent from the platform to the started plugin.</summary>
+    public class ActionTests : IDisposable
     {
-        private static void Handle(PlatformActionOutDtoV1 action) => new GenericActionHandler(HwId).Handle(action);
+        public void Dispose() => Stop();
+
+        private static void Send(PlatformActionOutDtoV1 action) => Server.SendAction(action);
+
+        /// <summary>The plugin handles actions one by one: once this one is answered, those sent before it are handled.</summary>
+        private static void AfterTheOthers(long id)
+        {
+            Send(new PlatformActionOutDtoV1 { PatchBooking = new BookingPatchOutDtoV1 { Id = id, Guid = Guid.NewGuid().ToString() } });
+            Update(id);
+        }
 
         private static PlatformActionOutDtoV1 Create(long id, Guid table, int startInMinutes, Action<BookingCreateOutDtoV1> edit = null)
         {
@@ -45,19 +52,18 @@ namespace ZenreTec.Plugin.Tests
         [Fact]
         public void CreateBooking_on_free_tables_makes_the_reserve_and_answers_Accepted()
         {
-            var front = Front();
+            var front = Started();
             var action = Create(101, Table10, 240);
 
-            Handle(action);
+            Send(action);
 
+            var update = Update(101);
             var reserve = ByExternalId(front, action.CreateBooking.ExternalId);
-            Assert.NotNull(reserve);
             Assert.Equal(action.CreateBooking.Date, DateTimeUtil.GetSecondsFromDateTime(reserve.EstimatedStartTime));
             Assert.Equal((90, 3, "У окна"), ((int)reserve.Duration.TotalMinutes, reserve.GuestsCount, reserve.Comment));
             Assert.Equal(new[] { Table10 }, reserve.Tables.Select(t => t.Id));
             Assert.Equal(("Пётр Смирнов", "+79005556677"), (reserve.Client.Name, reserve.Client.Phones.Single().Value));
             Assert.Null(reserve.Order);
-            var update = Update(101);
             Assert.Contains("BOOKING_STATE_ACCEPTED", update);
             Assert.Contains(reserve.Id.ToString(), update);
             Assert.Contains(Table10.ToString(), update);
@@ -66,28 +72,28 @@ namespace ZenreTec.Plugin.Tests
         [Fact]
         public void CreateBooking_banquet_gets_its_order_with_a_guest_a_person_and_the_client_found_by_phone()
         {
-            var front = Front();
+            var front = Started();
             var action = Create(102, Table10, 240, b => { b.IsBanquet = true; b.Phone = "+7 916 123-45-67"; });
 
-            Handle(action);
+            Send(action);
 
+            Assert.Contains("BOOKING_STATE_ACCEPTED", Update(102));
             var reserve = ByExternalId(front, action.CreateBooking.ExternalId);
             Assert.Equal("Анна", reserve.Client.Name);
             Assert.True(reserve.IsBanquet);
             Assert.Equal(3, reserve.Order.EstimatedGuestsCount);
             Assert.Equal(new[] { "Гость 1", "Гость 2", "Гость 3" }, front.Data.Orders.Single(o => o.Id == reserve.Order.Id).Guests.Select(g => g.Name));
-            Assert.Contains("BOOKING_STATE_ACCEPTED", Update(102));
         }
 
         [Fact]
         public void CreateBooking_refuses_unknown_and_busy_tables_unless_conflicts_are_allowed()
         {
-            var front = Front();
+            var front = Started();
 
-            Handle(Create(103, Guid.NewGuid(), 240));
-            Handle(Create(104, Table3, 150));
+            Send(Create(103, Guid.NewGuid(), 240));
+            Send(Create(104, Table3, 150));
             var allowed = Create(105, Table3, 150, b => b.AllowConflicts = true);
-            Handle(allowed);
+            Send(allowed);
 
             Assert.Contains("BOOKING_ERROR_CODE_TABLE_NOT_FOUND", Update(103));
             Assert.Contains("BOOKING_ERROR_CODE_TABLE_BUSY", Update(104));
@@ -99,14 +105,15 @@ namespace ZenreTec.Plugin.Tests
         [Fact]
         public void CreateBooking_resent_answers_the_existing_reserve_again()
         {
-            var front = Front();
+            var front = Started();
             var action = Create(106, Table10, 240);
-            Handle(action);
+            Send(action);
+            Update(106);
             var reserve = ByExternalId(front, action.CreateBooking.ExternalId);
             Since();
 
             action.Params = new PlatformActionParamsOutDtoV1 { IsResending = true };
-            Handle(action);
+            Send(action);
 
             Assert.Contains(reserve.Id.ToString(), Update(106));
             Assert.Single(front.GetReserves(), r => r.ExternalId == reserve.ExternalId);
@@ -135,24 +142,25 @@ namespace ZenreTec.Plugin.Tests
         [Fact]
         public void CancelBooking_cancels_the_reserve_after_unprocessing_a_banquet_prepayment()
         {
-            var front = Front();
+            var front = Started();
 
-            Handle(new PlatformActionOutDtoV1 { CancelBooking = new BookingCancelOutDtoV1 { Id = 109, Guid = Banquet2.ToString() } });
-            Handle(new PlatformActionOutDtoV1 { CancelBooking = new BookingCancelOutDtoV1 { Id = 110, Guid = Guid.NewGuid().ToString() } });
+            Send(new PlatformActionOutDtoV1 { CancelBooking = new BookingCancelOutDtoV1 { Id = 109, Guid = Banquet2.ToString() } });
+            Send(new PlatformActionOutDtoV1 { CancelBooking = new BookingCancelOutDtoV1 { Id = 110, Guid = Guid.NewGuid().ToString() } });
+            AfterTheOthers(116);
 
             Assert.Equal(ReserveStatus.Canceled, front.TryGetReserveById(Banquet2).Status);
             Assert.All(front.TryGetOrderById(BanquetOrder2).Payments.Where(p => p.IsPrepay), p => Assert.Equal(PaymentStatus.Deleted, p.Status));
             Assert.All(front.GetReserves().Where(r => r.Id != Banquet2), r => Assert.NotEqual(ReserveStatus.Canceled, r.Status));
-            Assert.Empty(Calls("BookingService/UpdateBookingV1"));
+            Assert.Single(Calls("BookingService/UpdateBookingV1"));
         }
 
         [Fact]
         public void PatchBooking_changes_each_field_set_and_sends_the_changed_client()
         {
-            var front = Front();
+            var front = Started();
             var start = DateTime.Now.AddMinutes(400);
 
-            Handle(new PlatformActionOutDtoV1
+            Send(new PlatformActionOutDtoV1
             {
                 PatchBooking = new BookingPatchOutDtoV1
                 {
@@ -162,40 +170,43 @@ namespace ZenreTec.Plugin.Tests
                 }
             });
 
+            WaitFor("PluginEventService/PushEventV1", "bookingChanged", Reserve1.ToString(), "+79991112233");
             var reserve = front.TryGetReserveById(Reserve1);
             Assert.Equal(DateTimeUtil.GetSecondsFromDateTime(start), DateTimeUtil.GetSecondsFromDateTime(reserve.EstimatedStartTime));
             Assert.Equal((5, 45, "Без лука"), (reserve.GuestsCount, (int)reserve.Duration.TotalMinutes, reserve.Comment));
             Assert.Equal(new[] { Table10 }, reserve.Tables.Select(t => t.Id));
             Assert.Equal(("Анна Иванова", "+79991112233"), (reserve.Client.Name, reserve.Client.Phones.Single().Value));
-            EventReducerService.Flush();
-            WaitFor("PluginEventService/PushEventV1", "bookingChanged", Reserve1.ToString(), "+79991112233");
         }
 
         [Fact]
         public void PatchBooking_answers_unknown_reserves_and_busy_tables_and_makes_a_banquet_order()
         {
-            var front = Front();
+            var front = Started();
 
-            Handle(new PlatformActionOutDtoV1 { PatchBooking = new BookingPatchOutDtoV1 { Id = 112, Guid = Guid.NewGuid().ToString(), Persons = 2 } });
-            Handle(new PlatformActionOutDtoV1
+            Send(new PlatformActionOutDtoV1 { PatchBooking = new BookingPatchOutDtoV1 { Id = 112, Guid = Guid.NewGuid().ToString(), Persons = 2 } });
+            Send(new PlatformActionOutDtoV1
             {
                 PatchBooking = new BookingPatchOutDtoV1 { Id = 113, Guid = Reserve1.ToString(), Tables = { new TableOutDtoV1 { Id = Table3.ToString() } }, Duration = 600 }
             });
-            Handle(new PlatformActionOutDtoV1 { PatchBooking = new BookingPatchOutDtoV1 { Id = 114, Guid = Reserve1.ToString(), IsBanquet = true } });
 
             Assert.Contains("BOOKING_ERROR_CODE_BOOKING_NOT_FOUND", Update(112));
             Assert.Contains("BOOKING_ERROR_CODE_TABLE_BUSY", Update(113));
+            EventReducerService.Flush();
+            Assert.DoesNotContain(Calls("PluginEventService/PushEventV1"), l => l.Contains(Reserve1.ToString()));
+
+            Send(new PlatformActionOutDtoV1 { PatchBooking = new BookingPatchOutDtoV1 { Id = 114, Guid = Reserve1.ToString(), IsBanquet = true } });
+
+            Until(() => front.TryGetReserveById(Reserve1).Order != null);
             var reserve = front.TryGetReserveById(Reserve1);
             Assert.Equal(new[] { Table1 }, reserve.Tables.Select(t => t.Id));
             Assert.Equal(2, reserve.Order.EstimatedGuestsCount);
             Assert.True(reserve.IsBanquet);
-            Assert.Empty(Calls("PluginEventService/PushEventV1"));
         }
 
         [Fact]
         public void PatchSettings_changes_the_settings_at_once_and_writes_changes_only()
         {
-            Front();
+            Started();
             var settings = new PlatformActionOutDtoV1
             {
                 PatchSettings = new PluginSettingsOutDtoV1
@@ -210,7 +221,8 @@ namespace ZenreTec.Plugin.Tests
                 }
             };
 
-            Handle(settings);
+            Send(settings);
+            AfterTheOthers(117);
 
             Assert.Equal((LogLevel.Debug, LogLevel.Error, true, true), (ZenreTecPlugin.LocalLogLevel, ZenreTecPlugin.RemoteLogLevel,
                 ZenreTecPlugin.PremiumBonusAutoCheckinEnabled, ZenreTecPlugin.VtbTipsEnabled));
@@ -221,7 +233,8 @@ namespace ZenreTec.Plugin.Tests
             var written = File.ReadAllText(ZenreTecPlugin.PluginConfigFilePath);
             File.WriteAllText(ZenreTecPlugin.PluginConfigFilePath, JObject.Parse(written).ToString(Newtonsoft.Json.Formatting.None));
             var compact = File.ReadAllText(ZenreTecPlugin.PluginConfigFilePath);
-            Handle(settings);
+            Send(settings);
+            AfterTheOthers(118);
             Assert.Equal(compact, File.ReadAllText(ZenreTecPlugin.PluginConfigFilePath));
             ZenreTecPlugin.LocalLogLevel = LogLevel.Info;
             ZenreTecPlugin.RemoteLogLevel = LogLevel.Warn;
@@ -230,11 +243,13 @@ namespace ZenreTec.Plugin.Tests
         [Fact]
         public void UploadMenu_uploads_the_menu_and_a_following_check_uploads_nothing()
         {
-            Front(data => data["products"][0]["name"] = "Борщ " + Guid.NewGuid().ToString("N"));
-            ZenreTecPlugin.MenuUpload = MenuUploadService.CreateDefault();
-
-            Handle(new PlatformActionOutDtoV1 { UploadMenu = new MenuUploadRequestOutDtoV1 { RequestId = "r1" } });
+            Started(data => data["products"][0]["name"] = "Борщ " + Guid.NewGuid().ToString("N"));
             WaitFor("MenuService/UploadMenuV1", "Accepted");
+            WaitFor("MenuService/UploadMenuV1", "\"templateId\": \"00000000-0000-0000-000e-000000000001\"");
+            Since();
+
+            Send(new PlatformActionOutDtoV1 { UploadMenu = new MenuUploadRequestOutDtoV1 { RequestId = "r1" } });
+            WaitFor("MenuService/UploadMenuV1", "Unchanged");
             ZenreTecPlugin.MenuUpload.CheckOnSchedule().Wait();
 
             WaitFor("MenuService/GetMenuChecksumV1");
@@ -244,9 +259,9 @@ namespace ZenreTec.Plugin.Tests
         [Fact]
         public void UploadDiagnosticData_puts_the_zip_of_the_iiko_data_to_the_url_and_deletes_it()
         {
-            Front();
+            Started();
 
-            Handle(new PlatformActionOutDtoV1
+            Send(new PlatformActionOutDtoV1
             {
                 UploadDiagnosticData = new DiagnosticDataUploadOutDtoV1 { Url = $"http://127.0.0.1:{Server.Port + 1}/bucket/diag.zip?sig=1" }
             });
@@ -261,10 +276,9 @@ namespace ZenreTec.Plugin.Tests
         [Fact]
         public void DiscoverGetMeBack_sends_the_credentials_GetMeBack_gives()
         {
-            Front();
+            Started();
 
-            Handle(new PlatformActionOutDtoV1 { DiscoverGetMeBack = new GetMeBackDiscoverOutDtoV1 { RequestId = "q1" } });
-            EventReducerService.Flush();
+            Send(new PlatformActionOutDtoV1 { DiscoverGetMeBack = new GetMeBackDiscoverOutDtoV1 { RequestId = "q1" } });
 
             var body = Body(WaitFor("PluginEventService/PushEventV1", "getMeBackDiscovery"))["getMeBackDiscovery"];
             Assert.Equal(("q1", "GET_ME_BACK_DISCOVERY_STATUS_V1_OK", "demo-api-key", "http://127.0.0.1/getmeback", "branch-1"),
@@ -274,17 +288,16 @@ namespace ZenreTec.Plugin.Tests
         [Fact]
         public void An_operation_iiko_denies_is_shown_to_the_cashier_and_reported_to_the_platform()
         {
-            var front = Front(data => data["deniedOperations"] = JObject.FromObject(new
+            var front = Started(data => data["deniedOperations"] = JObject.FromObject(new
             {
                 CancelReserve = new { codes = new[] { "EDIT_RESERVES" }, localNames = new[] { "Резервы" } }
             }));
 
-            Handle(new PlatformActionOutDtoV1 { CancelBooking = new BookingCancelOutDtoV1 { Id = 115, Guid = Reserve1.ToString() } });
-            EventReducerService.Flush();
+            Send(new PlatformActionOutDtoV1 { CancelBooking = new BookingCancelOutDtoV1 { Id = 115, Guid = Reserve1.ToString() } });
 
+            WaitFor("PluginEventService/PushEventV1", PermissionUtils.PermissionDeniedCode);
             Assert.Equal(ReserveStatus.New, front.TryGetReserveById(Reserve1).Status);
             Assert.Contains(front.Shown, m => m.Contains(PermissionUtils.InsufficientPermissionsMessage));
-            WaitFor("PluginEventService/PushEventV1", PermissionUtils.PermissionDeniedCode);
         }
     }
 }

@@ -38,11 +38,13 @@ namespace ZenreTec.Plugin.Tests
             return platform;
         }
 
+        private static ZenreTecPlugin _plugin;
+
         /// <summary>
-        /// A fresh iikoFront (the data file, changed by <paramref name="edit"/>) with a config pointing at the
-        /// platform; the plugin's statics as its start sets them.
+        /// A fresh iikoFront (the data file, changed by <paramref name="edit"/>) with the plugin's config file
+        /// (changed by <paramref name="config"/>) pointing at the platform.
         /// </summary>
-        public static FrontHost Front(Action<JObject> edit = null, Action<JObject> config = null)
+        private static FrontHost NewFront(Action<JObject> edit, Action<JObject> config)
         {
             var data = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "front-data.json")));
             edit?.Invoke(data);
@@ -54,17 +56,38 @@ namespace ZenreTec.Plugin.Tests
                 Host = "127.0.0.1", Server.Port, TlsEnabled = false, NetworkCheckHosts = new[] { "127.0.0.1" }
             });
             config?.Invoke(settings);
-            ZenreTecPlugin.PluginConfigFilePath = Path.Combine(configs, "ZenreTec.Plugin.config.json");
-            File.WriteAllText(ZenreTecPlugin.PluginConfigFilePath, settings.ToString());
+            File.WriteAllText(Path.Combine(configs, "ZenreTec.Plugin.config.json"), settings.ToString());
+            Services.EventReducerService.Flush();
+            Since();
+            return front;
+        }
 
+        /// <summary>The plugin started on a fresh iikoFront, as iikoFront starts it; <see cref="Stop"/> disposes it.</summary>
+        public static FrontHost Started(Action<JObject> edit = null, Action<JObject> config = null)
+        {
+            var front = NewFront(edit, config);
+            _plugin = new ZenreTecPlugin();
+            return front;
+        }
+
+        /// <summary>Disposes the started plugin and waits for its loops to notice (the event push waits up to 10 s).</summary>
+        public static void Stop()
+        {
+            if (_plugin == null) return;
+            _plugin.Dispose();
+            _plugin = null;
+            Thread.Sleep(11000);
+        }
+
+        /// <summary>A fresh iikoFront for a part run on its own: the plugin's statics that part reads, set by hand.</summary>
+        public static FrontHost Front(Action<JObject> edit = null, Action<JObject> config = null)
+        {
+            var front = NewFront(edit, config);
+            ZenreTecPlugin.PluginConfigFilePath = Path.Combine(front.GetConfigsDirectoryPath(), "ZenreTec.Plugin.config.json");
             ZenreTecPlugin.HwId = HwId;
             ZenreTecPlugin.CoreAddress = "127.0.0.1:" + Server.Port;
             ZenreTecPlugin.IsSslActive = false;
             ZenreTecPlugin.CanRun = true;
-            ZenreTecPlugin.VtbTipsBaseUrl = ZenreTecPlugin.VtbTipsCollectingId = "";
-            ZenreTecPlugin.PremiumBonusAutoCheckinEnabled = false;
-            Services.EventReducerService.Flush();
-            Since();
             return front;
         }
 

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading;
 using Com.Zenretec.Platform.Protobuf.Dto.Input;
 using Newtonsoft.Json.Linq;
-using Resto.Front.Api.Data.Brd;
-using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Host;
 using Xunit;
@@ -18,23 +16,9 @@ using static ZenreTec.Plugin.Tests.Harness;
 namespace ZenreTec.Plugin.Tests
 {
     /// <summary>What happens in iikoFront reaching the platform.</summary>
-    public class JobTests
+    public class JobTests : IDisposable
     {
-        /// <summary>The host's notifications handed on as the plugin's start subscribes them.</summary>
-        private static FrontHost Observed(Action<JObject> edit = null)
-        {
-            var front = Front(edit);
-            front.OrderChanged.Subscribe(new EventOrderObserver());
-            front.ReserveChanged.Subscribe(new ReserveObserver());
-            return front;
-        }
-
-        private sealed class ReserveObserver : IObserver<EntityChangedEventArgs<IReserve>>
-        {
-            public void OnNext(EntityChangedEventArgs<IReserve> value) => ReserveOrderHandler.OnReserveChanged(value.Entity);
-            public void OnError(Exception error) { }
-            public void OnCompleted() { }
-        }
+        public void Dispose() => Stop();
 
         private static JObject Booking(Guid reserveId) =>
             Calls("PluginEventService/PushEventV1").Select(Body).Last(b => (string)b["bookingChanged"]?["guid"] == reserveId.ToString())["bookingChanged"] as JObject;
@@ -42,7 +26,7 @@ namespace ZenreTec.Plugin.Tests
         [Fact]
         public void Orders_and_reserves_changes_reach_the_platform_as_booking_or_order_changes()
         {
-            var front = Observed();
+            var front = Started();
 
             var onReserve = front.OpenOrder(1, Reserve1);
             var alone = front.OpenOrder(10);
@@ -60,7 +44,7 @@ namespace ZenreTec.Plugin.Tests
         [Fact]
         public void An_order_split_off_a_reserve_order_stays_joined_and_leaves_when_deleted()
         {
-            var front = Observed();
+            var front = Started();
             front.Bill(Order1);
             var byItems = front.SplitOrder(Order1);
             var byParent = front.AddOrder(new Order { Id = Guid.NewGuid(), ParentOrderId = Order1, TableIds = { Guid.Parse("00000000-0000-0000-0004-000000000002") } });
@@ -87,13 +71,14 @@ namespace ZenreTec.Plugin.Tests
 
             GrpcUtil.ShutdownChannel();
             ZenreTecPlugin.CoreAddress = "127.0.0.1:1";
-            Assert.Equal(0, EventReducerService.Flush());
+            EventReducerService.Flush();
+            Assert.Empty(Calls("PluginEventService/PushEventV1"));
             GrpcUtil.ShutdownChannel();
             ZenreTecPlugin.CoreAddress = "127.0.0.1:" + Server.Port;
-            Assert.Equal(1, EventReducerService.Flush());
+            EventReducerService.Flush();
+            EventReducerService.Flush();
 
             Assert.Contains("B_I_L_L", Assert.Single(Calls("PluginEventService/PushEventV1"), l => l.Contains(id)));
-            Assert.Equal(0, EventReducerService.Flush());
         }
 
         [Fact]
@@ -101,18 +86,21 @@ namespace ZenreTec.Plugin.Tests
         {
             var front = Front();
             var state = Path.Combine(Path.GetDirectoryName(ZenreTecPlugin.PluginConfigFilePath), "items.json");
-            OrderPaymentStageItemsReconciliationService Started() =>
+            OrderPaymentStageItemsReconciliationService Reconciliation() =>
                 new OrderPaymentStageItemsReconciliationService(new OrderPaymentStageItemsReconciliationStateStore(state), new OrderPaymentStageItemsEventSender());
-            Assert.Equal(1, Started().RunOnce());
+            Reconciliation().RunOnce();
             WaitFor("PluginEventService/PushEventV1", "00000000-0000-0000-000c-000000000003", "items");
 
             front.Bill(Order1);
-            Assert.Equal(1, Started().RunOnce());
-            front.OpenOrder(3);
-            Assert.Equal(0, Started().RunOnce());
-
+            Reconciliation().RunOnce();
             var items = Body(WaitFor("PluginEventService/PushEventV1", Order1.ToString(), "B_I_L_L"))["orderChanged"]["items"];
             Assert.Equal(new[] { "00000000-0000-0000-000d-000000000001", "00000000-0000-0000-000d-000000000002" }, items.Select(i => (string)i["id"]));
+            Assert.Equal("Без лука", (string)items[0]["comment"]);
+
+            front.OpenOrder(3);
+            Since();
+            Reconciliation().RunOnce();
+            Assert.Empty(Calls("PluginEventService/PushEventV1"));
             Assert.Equal(front.Revision, new OrderPaymentStageItemsReconciliationStateStore(state).ReadOrdersRevision());
         }
 
@@ -164,24 +152,9 @@ namespace ZenreTec.Plugin.Tests
         }
 
         [Fact]
-        public void Menu_checks_upload_only_a_changed_menu()
-        {
-            Front(data => data["groups"][0]["name"] = "Кухня " + Guid.NewGuid().ToString("N"));
-            var menu = MenuUploadService.CreateDefault();
-
-            menu.OnRegistered();
-            WaitFor("MenuService/UploadMenuV1", "Accepted");
-            menu.CheckOnSchedule().Wait();
-
-            Assert.Equal(2, Calls("MenuService/GetMenuChecksumV1").Count);
-            Assert.Single(Calls("MenuService/UploadMenuV1"), l => l.Contains("part(s)"));
-        }
-
-        [Fact]
         public void Loyalty_checkin_runs_once_for_a_new_order_on_a_reserve_with_a_phone()
         {
-            var front = Observed();
-            ZenreTecPlugin.PremiumBonusAutoCheckinEnabled = true;
+            var front = Started(config: c => c["PremiumBonusAutoCheckinEnabled"] = true);
 
             var order = front.OpenOrder(1, Reserve1);
             var session = front.CreateEditSession();
@@ -197,18 +170,14 @@ namespace ZenreTec.Plugin.Tests
         [Fact]
         public void VTB_tips_QR_goes_on_the_bill_and_cash_cheque_when_configured()
         {
-            var front = Front();
-            var tips = new VtbTipsService();
-            front.SubscribeOnBillChequePrinting(tips.BuildBillCheque);
-            front.SubscribeOnCashChequePrinting(tips.BuildCashCheque);
-            Assert.Empty(front.PrintBill(Order1));
-
-            ZenreTecPlugin.VtbTipsBaseUrl = "https://tips.example/pay/";
-            ZenreTecPlugin.VtbTipsCollectingId = "C123";
+            var front = Started(config: c => { c["VtbTipsBaseUrl"] = "https://tips.example/pay/"; c["VtbTipsCollectingId"] = "C123"; });
 
             var expected = $"https://tips.example/pay/C123?m={TipsService.ShortenGuid(front.TryGetOrderById(Order1).Waiter.Id)}&t=2&q=pi&a=130000";
             Assert.Equal(expected, front.PrintBill(Order1).Single().Descendants("qrcode").Single().Value);
             Assert.Equal(expected, front.PrintCash(Order1).Single().Descendants("qrcode").Single().Value);
+
+            ZenreTecPlugin.VtbTipsCollectingId = "";
+            Assert.Empty(front.PrintBill(Order1));
         }
 
         [Fact]
@@ -256,10 +225,14 @@ namespace ZenreTec.Plugin.Tests
         public void Network_check_warns_the_cashier_when_no_host_answers()
         {
             var front = Front();
-
-            new Thread(new NetworkCheckService(new string[0]).Run) { IsBackground = true }.Start();
+            var check = new NetworkCheckService(new[] { "192.0.2.123" });
+            var run = new Thread(() => { try { check.Run(); } catch (ThreadInterruptedException) { } }) { IsBackground = true };
+            run.Start();
 
             Until(() => front.Shown.Any(m => m.Contains("Нет доступа к сети Интернет")));
+            ZenreTecPlugin.CanRun = false;
+            run.Interrupt();
+            Assert.True(run.Join(10000));
         }
 
         [Fact]

@@ -50,7 +50,7 @@ namespace ZenreTec.Plugin.Services
         /// <summary>
         /// Отправляет всё, что ждёт отправки; неотправленное остаётся до следующего раза
         /// </summary>
-        public static int Flush()
+        public static void Flush()
         {
             List<KeyValuePair<string, PluginEventInDtoV1>> pending;
             lock (SyncLock)
@@ -58,7 +58,6 @@ namespace ZenreTec.Plugin.Services
                 pending = Pending.ToList();
             }
 
-            var sent = 0;
             foreach (var item in pending)
             {
                 try
@@ -81,10 +80,7 @@ namespace ZenreTec.Plugin.Services
 
                 PluginTelemetry.Count("sender_sent", "type", item.Value.EventCase.ToString());
                 OrderStatusTracker.MarkDelivered(item.Value);
-                sent++;
             }
-
-            return sent;
         }
 
         private static string KeyOf(PluginEventInDtoV1 dto)

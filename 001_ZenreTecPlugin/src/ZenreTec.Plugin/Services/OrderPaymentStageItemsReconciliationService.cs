@@ -47,14 +47,14 @@ namespace ZenreTec.Plugin.Services
 		}
 
 		/// <summary>
-		/// Returns the number of orders sent; the stored revision moves on only when every send succeeded.
+		/// The stored revision moves on only when every send succeeded.
 		/// </summary>
-		public int RunOnce()
+		public void RunOnce()
 		{
 			var revision = _stateStore.ReadOrdersRevision();
 			var changed = PluginContext.Operations.GetChangedOrders(revision, true);
 			if (changed == null || changed.RevisionTo <= revision)
-				return 0;
+				return;
 
 			var orders = changed.Entities
 				.Select(e => e.Entity)
@@ -68,7 +68,6 @@ namespace ZenreTec.Plugin.Services
 
 			_stateStore.SaveOrdersRevision(changed.RevisionTo);
 			LogUtils.LogDebug($"Order payment-stage items reconciled: {orders.Count} orders, revision {revision} -> {changed.RevisionTo}");
-			return orders.Count;
 		}
 	}
 }
