@@ -59,6 +59,7 @@ namespace ZenreTec.Plugin.Tests
 
             var update = Update(101);
             var reserve = ByExternalId(front, action.CreateBooking.ExternalId);
+            Assert.NotNull(reserve);
             Assert.Equal(action.CreateBooking.Date, DateTimeUtil.GetSecondsFromDateTime(reserve.EstimatedStartTime));
             Assert.Equal((90, 3, "У окна"), ((int)reserve.Duration.TotalMinutes, reserve.GuestsCount, reserve.Comment));
             Assert.Equal(new[] { Table10 }, reserve.Tables.Select(t => t.Id));

@@ -38,6 +38,7 @@ namespace ZenreTec.Plugin.Tests
             return platform;
         }
 
+        private const string ConfigFileName = "ZenreTec.Plugin.config.json";
         private static ZenreTecPlugin _plugin;
 
         /// <summary>
@@ -56,7 +57,7 @@ namespace ZenreTec.Plugin.Tests
                 Host = "127.0.0.1", Server.Port, TlsEnabled = false, NetworkCheckHosts = new[] { "127.0.0.1" }
             });
             config?.Invoke(settings);
-            File.WriteAllText(Path.Combine(configs, "ZenreTec.Plugin.config.json"), settings.ToString());
+            File.WriteAllText(Path.Combine(configs, ConfigFileName), settings.ToString());
             Services.EventReducerService.Flush();
             Since();
             return front;
@@ -83,7 +84,7 @@ namespace ZenreTec.Plugin.Tests
         public static FrontHost Front(Action<JObject> edit = null, Action<JObject> config = null)
         {
             var front = NewFront(edit, config);
-            ZenreTecPlugin.PluginConfigFilePath = Path.Combine(front.GetConfigsDirectoryPath(), "ZenreTec.Plugin.config.json");
+            ZenreTecPlugin.PluginConfigFilePath = Path.Combine(front.GetConfigsDirectoryPath(), ConfigFileName);
             ZenreTecPlugin.HwId = HwId;
             ZenreTecPlugin.CoreAddress = "127.0.0.1:" + Server.Port;
             ZenreTecPlugin.IsSslActive = false;
