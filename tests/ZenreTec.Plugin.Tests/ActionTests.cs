@@ -180,7 +180,7 @@ namespace ZenreTec.Plugin.Tests
         }
 
         [Fact]
-        public void PatchBooking_answers_unknown_reserves_and_busy_tables_and_makes_a_banquet_order()
+        public void PatchBooking_answers_unknown_reserves_and_busy_tables_and_makes_a_banquet_order_not_counting_cancelled_reserves()
         {
             var front = Started();
 
@@ -202,6 +202,14 @@ namespace ZenreTec.Plugin.Tests
             Assert.Equal(new[] { Table1 }, reserve.Tables.Select(t => t.Id));
             Assert.Equal(2, reserve.Order.EstimatedGuestsCount);
             Assert.True(reserve.IsBanquet);
+
+            front.CancelReserve(front.TryGetReserveById(Banquet2), ReserveCancelReason.ClientRefused, front.GetCredentials());
+            Send(new PlatformActionOutDtoV1
+            {
+                PatchBooking = new BookingPatchOutDtoV1 { Id = 119, Guid = Reserve1.ToString(), Tables = { new TableOutDtoV1 { Id = Table3.ToString() } }, Duration = 600 }
+            });
+            AfterTheOthers(120);
+            Assert.Equal(new[] { Table3 }, front.TryGetReserveById(Reserve1).Tables.Select(t => t.Id));
         }
 
         [Fact]

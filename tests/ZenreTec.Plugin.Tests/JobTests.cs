@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using Com.Zenretec.Platform.Protobuf.Dto.Input;
 using Newtonsoft.Json.Linq;
+using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Host;
 using Xunit;
@@ -24,7 +25,7 @@ namespace ZenreTec.Plugin.Tests
             Calls("PluginEventService/PushEventV1").Select(Body).Last(b => (string)b["bookingChanged"]?["guid"] == reserveId.ToString())["bookingChanged"] as JObject;
 
         [Fact]
-        public void Orders_and_reserves_changes_reach_the_platform_as_booking_or_order_changes()
+        public void Orders_and_reserves_changes_reach_the_platform_as_booking_or_order_changes_with_their_state()
         {
             var front = Started();
 
@@ -32,11 +33,13 @@ namespace ZenreTec.Plugin.Tests
             var alone = front.OpenOrder(10);
             front.Bill(onReserve.Id);
             front.Arrive(Banquet2);
+            front.CancelReserve(front.TryGetReserveById(Reserve3), ReserveCancelReason.ClientRefused, front.GetCredentials());
             EventReducerService.Flush();
 
             var booking = Booking(Reserve1);
             Assert.Equal((onReserve.Id.ToString(), "B_I_L_L"), ((string)booking["order"]["id"], (string)booking["order"]["state"]));
             Assert.Equal("BOOKING_STATE_GUESTS_COMING", (string)Booking(Banquet2)["state"]);
+            Assert.Equal(("BOOKING_STATE_CANCELED", "CANCEL_REASON_CLIENT"), ((string)Booking(Reserve3)["state"], (string)Booking(Reserve3)["cancelReason"]));
             WaitFor("PluginEventService/PushEventV1", "orderChanged", alone.Id.ToString());
             Assert.DoesNotContain(Calls("PluginEventService/PushEventV1"), l => l.Contains("orderChanged") && l.Contains(onReserve.Id.ToString()));
         }

@@ -156,7 +156,7 @@ namespace Resto.Front.Api.Host
                 {
                     var reserve = Touch(ReserveOf(reserveId.Value));
                     reserve.OrderId = order.Id;
-                    reserve.Status = ReserveStatus.Closed;
+                    reserve.Status = ReserveStatus.Started;
                     reserve.GuestsComingTime = reserve.GuestsComingTime ?? DateTime.Now;
                     order.ReserveId = reserve.Id;
                     order.EstimatedGuestsCount = reserve.GuestsCount;
@@ -181,12 +181,12 @@ namespace Resto.Front.Api.Host
 
         public void DeleteOrder(Guid orderId) => ChangeOrder(orderId, o => o.Status = OrderStatus.Deleted);
 
-        /// <summary>The guests of the reserve came: the reserve is closed (the plugin maps Closed to GuestsComing).</summary>
+        /// <summary>The guests of the reserve came: the reserve is started (the plugin maps Started to GuestsComing).</summary>
         public void Arrive(Guid reserveId) => Change(() =>
         {
             var reserve = Touch(ReserveOf(reserveId));
             reserve.GuestsComingTime = DateTime.Now;
-            reserve.Status = ReserveStatus.Closed;
+            reserve.Status = ReserveStatus.Started;
         });
 
         public IOrder AddOrder(Order order)

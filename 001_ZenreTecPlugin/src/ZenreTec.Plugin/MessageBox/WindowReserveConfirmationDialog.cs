@@ -70,9 +70,9 @@ namespace ZenreTec.Plugin.MessageBox
 
         public static List<WindowTableDto> ShowDialog(WindowData data)
         {
+            var dialog = new WindowReserveConfirmationDialog(data);
             try
             {
-                var dialog = new WindowReserveConfirmationDialog(data);
                 if (OpenWindowDictionary.TryAdd(data.ReserveInfoDto.Id, dialog))
                 {
                     return dialog.ShowDialog();
@@ -80,7 +80,8 @@ namespace ZenreTec.Plugin.MessageBox
             }
             finally
             {
-                OpenWindowDictionary.TryRemove(data.ReserveInfoDto.Id, out _);
+                ((ICollection<KeyValuePair<long, WindowReserveConfirmationDialog>>)OpenWindowDictionary)
+                    .Remove(new KeyValuePair<long, WindowReserveConfirmationDialog>(data.ReserveInfoDto.Id, dialog));
             }
 
             return null;

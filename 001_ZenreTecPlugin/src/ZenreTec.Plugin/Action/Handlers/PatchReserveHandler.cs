@@ -159,7 +159,7 @@ namespace ZenreTec.Plugin.Action.Handlers
                 .Where(res => res.Id != reserve.Id)
                 .Where(res => res.Tables.Any(t => tables.Contains(t.Id)))
                 .Where(res => res.EstimatedStartTime < resDurationRange && res.EstimatedStartTime + res.Duration > date)
-                .Where(res => res.Status != ReserveStatus.Deleted)
+                .Where(res => res.Status != ReserveStatus.Deleted && res.Status != ReserveStatus.Canceled)
                 .ToList();
             if (!intersectReserve.Any()) return false;
             LogUtils.LogTrace("Intersect reserves: " + JsonUtils.SerializeObject(intersectReserve));

@@ -437,7 +437,7 @@ namespace ZenreTec.Plugin.Utils
                     case ReserveCancelReason.ClientNotAppeared:
                         return BookingInDtoV1.Types.CancelReason.Client;
                     case ReserveCancelReason.ClientRefused:
-                        return BookingInDtoV1.Types.CancelReason.Restaurant;
+                        return BookingInDtoV1.Types.CancelReason.Client;
                 }
             }
 
@@ -449,8 +449,9 @@ namespace ZenreTec.Plugin.Utils
             switch (status)
             {
                 case ReserveStatus.New: return BookingInDtoV1.Types.BookingState.Confirmed;
-                case ReserveStatus.Started: return BookingInDtoV1.Types.BookingState.Canceled;
-                case ReserveStatus.Closed: return BookingInDtoV1.Types.BookingState.GuestsComing;
+                case ReserveStatus.Started: return BookingInDtoV1.Types.BookingState.GuestsComing;
+                case ReserveStatus.Closed:
+                case ReserveStatus.Canceled: return BookingInDtoV1.Types.BookingState.Canceled;
                 default: return BookingInDtoV1.Types.BookingState.NotConfirmed;
             }
         }
