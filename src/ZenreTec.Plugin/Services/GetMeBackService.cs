@@ -39,52 +39,52 @@ namespace ZenreTec.Plugin.Services
         private const string GuestNotFoundErrorCode = "GuestNotFound";
 
         // Discovers the GetMeBack API credentials without triggering a Checkin.
-        public GetMeBackService.DiscoveryResult DiscoverCredentials() {
-            List<(int ModuleId, string ServiceName, string OperationName)> list;
-            string text;
-            GetMeBackService.GetTokenResult getTokenResult;
+        public DiscoveryResult DiscoverCredentials() {
+            List<(int ModuleId, string ServiceName, string OperationName)> operations;
+            string response;
+            GetTokenResult getTokenResult;
 
             try
             {
-                list = GetExternalOperations()
+                operations = GetExternalOperations()
                     .Where(op => op.ModuleId == GetMeBackPluginModuleId)
                     .ToList();
             }
             catch (Exception ex)
             {
-                return GetMeBackService.DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed,
+                return DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed,
                     $"GetExternalOperations failed: {ex.GetType().Name}: {ex.Message}");
             }
 
-            if (list.Count == 0) {
-                return GetMeBackService.DiscoveryResult.Error(GetMeBackDiscoveryStatus.Absent, "GetMeBack plugin not loaded on this terminal");
+            if (operations.Count == 0) {
+                return DiscoveryResult.Error(GetMeBackDiscoveryStatus.Absent, "GetMeBack plugin not loaded on this terminal");
             }
 
-            if (!list.Any(op => op.ServiceName == AuthServiceName && op.OperationName == GetTokenOperationName)) {
-                return GetMeBackService.DiscoveryResult.Error(GetMeBackDiscoveryStatus.ConsentRefused,
+            if (!operations.Any(op => op.ServiceName == AuthServiceName && op.OperationName == GetTokenOperationName)) {
+                return DiscoveryResult.Error(GetMeBackDiscoveryStatus.ConsentRefused,
                     "AuthService/GetToken not registered — consent likely not granted in GetMeBack settings");
             }
 
             try {
-                text = CallExternalOperation(GetMeBackPluginModuleId, AuthServiceName, GetTokenOperationName, "{}");
+                response = CallExternalOperation(GetMeBackPluginModuleId, AuthServiceName, GetTokenOperationName, "{}");
             } catch (Exception ex) {
-                return GetMeBackService.DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed,
+                return DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed,
                     $"AuthService/GetToken call failed: {ex.GetType().Name}: {ex.Message}");
             }
 
-            if (string.IsNullOrWhiteSpace(text)) {
-                return GetMeBackService.DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed, "AuthService/GetToken returned empty response");
+            if (string.IsNullOrWhiteSpace(response)) {
+                return DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed, "AuthService/GetToken returned empty response");
             }
 
             try {
-                getTokenResult = JsonConvert.DeserializeObject<GetMeBackService.GetTokenResult>(text);
+                getTokenResult = JsonConvert.DeserializeObject<GetTokenResult>(response);
             } catch (Exception ex) {
-                return GetMeBackService.DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed,
+                return DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed,
                     $"AuthService/GetToken response parse failed: {ex.GetType().Name}: {ex.Message}");
             }
 
             if (getTokenResult == null) {
-                return GetMeBackService.DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed, "AuthService/GetToken returned unparseable response: " + text);
+                return DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed, "AuthService/GetToken returned unparseable response: " + response);
             }
 
             if (!getTokenResult.Success) {
@@ -92,22 +92,22 @@ namespace ZenreTec.Plugin.Services
                 // A consent refusal is reported apart from a technical failure.
                 if (!string.IsNullOrEmpty(getTokenResult.Message)
                     && getTokenResult.Message.IndexOf(ConsentRefusalMarker, StringComparison.OrdinalIgnoreCase) >= 0) {
-                    return GetMeBackService.DiscoveryResult.Error(GetMeBackDiscoveryStatus.ConsentRefused, opMessage);
+                    return DiscoveryResult.Error(GetMeBackDiscoveryStatus.ConsentRefused, opMessage);
                 }
-                return GetMeBackService.DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed, opMessage);
+                return DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed, opMessage);
             }
 
             if (string.IsNullOrWhiteSpace(getTokenResult.ApiKey)) {
-                return GetMeBackService.DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed,
+                return DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed,
                     "AuthService/GetToken returned success:true but apiKey is missing");
             }
 
             if (string.IsNullOrWhiteSpace(getTokenResult.Url)) {
-                return GetMeBackService.DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed,
+                return DiscoveryResult.Error(GetMeBackDiscoveryStatus.DiscoveryFailed,
                     "AuthService/GetToken returned success:true but url is missing");
             }
 
-            return GetMeBackService.DiscoveryResult.Success(getTokenResult.ApiKey, getTokenResult.Url, (getTokenResult.BranchId ?? ""));
+            return DiscoveryResult.Success(getTokenResult.ApiKey, getTokenResult.Url, getTokenResult.BranchId ?? "");
         }
 
         // Silently no-ops when:
@@ -118,8 +118,8 @@ namespace ZenreTec.Plugin.Services
         // Returned Task is informational — callers may ignore it.
         public Task TryCheckinAsync(IOrder order)
         {
-            string text = order.Reserve?.Client?.Phones?.FirstOrDefault()?.Value;
-            if (string.IsNullOrWhiteSpace(text)) {
+            string phone = order.Reserve?.Client?.Phones?.FirstOrDefault()?.Value;
+            if (string.IsNullOrWhiteSpace(phone)) {
                 return Task.CompletedTask;
             }
 
@@ -180,32 +180,32 @@ namespace ZenreTec.Plugin.Services
                 return true;
             }
 
-            string text = order.Reserve?.Client?.Phones?.FirstOrDefault()?.Value;
-            if (string.IsNullOrWhiteSpace(text)) {
+            string phone = order.Reserve?.Client?.Phones?.FirstOrDefault()?.Value;
+            if (string.IsNullOrWhiteSpace(phone)) {
                 return true;
             }
 
-            string text2 = JsonConvert.SerializeObject(new {
-                phone = text.TrimStart(new char[] { '+' }),
+            string request = JsonConvert.SerializeObject(new {
+                phone = phone.TrimStart('+'),
                 orderId = orderId.ToString(),
             });
 
-            Logger.LogDebug($"Calling GetMeBack Checkin for order {orderId} with phone {text}");
+            Logger.LogDebug($"Calling GetMeBack Checkin for order {orderId} with phone {phone}");
 
-            string text3 = CallExternalOperation(
+            string response = CallExternalOperation(
                 GetMeBackPluginModuleId,
                 CheckinServiceName,
                 CheckinOperationName,
-                text2);
+                request);
 
-            if (string.IsNullOrWhiteSpace(text3)) {
+            if (string.IsNullOrWhiteSpace(response)) {
                 Logger.LogWarn($"GetMeBack Checkin for order {orderId} returned empty response");
                 return true;
             }
 
-            GetMeBackService.CheckinResult checkinResult = JsonConvert.DeserializeObject<GetMeBackService.CheckinResult>(text3);
+            CheckinResult checkinResult = JsonConvert.DeserializeObject<CheckinResult>(response);
             if (checkinResult == null) {
-                Logger.LogWarn($"GetMeBack Checkin for order {orderId} returned unparseable response: {text3}");
+                Logger.LogWarn($"GetMeBack Checkin for order {orderId} returned unparseable response: {response}");
                 return true;
             }
 
@@ -254,8 +254,6 @@ namespace ZenreTec.Plugin.Services
         public TimeSpan CheckinLockRetryDelay { get; set; } = TimeSpan.FromSeconds(1);
         public Action<TimeSpan> Sleep { get; set; } = d => System.Threading.Thread.Sleep(d);
 
-        public GetMeBackService() {}
-
         public class DiscoveryResult
         {
             public GetMeBackDiscoveryStatus Status { get; }
@@ -274,12 +272,12 @@ namespace ZenreTec.Plugin.Services
                 ErrorMessage = errorMessage;
             }
 
-            public static GetMeBackService.DiscoveryResult Success(string apiKey, string url, string branchId)
+            public static DiscoveryResult Success(string apiKey, string url, string branchId)
             {
                 return new DiscoveryResult(GetMeBackDiscoveryStatus.Ok, apiKey, url, branchId, "");
             }
 
-            public static GetMeBackService.DiscoveryResult Error(GetMeBackDiscoveryStatus status, string errorMessage)
+            public static DiscoveryResult Error(GetMeBackDiscoveryStatus status, string errorMessage)
             {
                 return new DiscoveryResult(status, "", "", "", errorMessage);
             }
