@@ -57,9 +57,9 @@ namespace ZenreTec.Plugin.Utils
 
             if (File.Exists(ZenreTecPlugin.PluginConfigFilePath))
             {
-                var defaultPluginConfiguration = GetPluginConfig();
+                var pluginConfiguration = GetPluginConfig();
                 LogUtils.LogInfo($"Config file has been successfully read from {ZenreTecPlugin.PluginConfigFilePath}");
-                return defaultPluginConfiguration;
+                return pluginConfiguration;
             }
 
             LogUtils.LogInfo($"Config file not found on {ZenreTecPlugin.PluginConfigFilePath}, try get params from default config");

@@ -62,8 +62,7 @@ namespace ZenreTec.Plugin.Utils
                 // Если канал переходит в состояние TransientFailure, выжидаем указанное время
                 if (_firstFailureTime.HasValue)
                 {
-                    var timeSinceFirstFailure = DateTime.Now;
-                    if (timeSinceFirstFailure >= _firstFailureTime?.AddMinutes(ChannelResetTimeoutMinutes))
+                    if (DateTime.Now >= _firstFailureTime?.AddMinutes(ChannelResetTimeoutMinutes))
                     {
                         LogUtils.LogInfo("gRPC channel is not ready, try to reset it");
                         ShutdownChannel();

@@ -215,13 +215,12 @@ namespace ZenreTec.Plugin.Utils
             if (dto == null || order.Status != OrderStatus.Closed)
                 return dto;
 
-            var base_ = order;
             foreach (var o in FindRelatedOrders(order, customerIndex)
-                .Where(o => !o.Id.Equals(base_.Id)
+                .Where(o => !o.Id.Equals(order.Id)
                     && o.Status == OrderStatus.Closed
-                    && o.CustomerIds.SequenceEqual(base_.CustomerIds)
-                    && base_.OpenTime <= o.OpenTime
-                    && base_.CloseTime >= o.CloseTime))
+                    && o.CustomerIds.SequenceEqual(order.CustomerIds)
+                    && order.OpenTime <= o.OpenTime
+                    && order.CloseTime >= o.CloseTime))
             {
                 dto.FullSum += (double)o.FullSum;
                 dto.ReceiptAmount += (double)o.ResultSum;

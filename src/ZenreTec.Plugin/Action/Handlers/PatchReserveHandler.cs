@@ -45,8 +45,7 @@ namespace ZenreTec.Plugin.Action.Handlers
             if (body.Date.HasValue)
             {
                 LogUtils.LogTrace("Check Date");
-                var timeSectionIsNotAvailableResult = CheckTimes(body, reserve);
-                if (timeSectionIsNotAvailableResult)
+                if (ReportIfBusy(body, reserve))
                 {
                     return;
                 }
@@ -68,8 +67,7 @@ namespace ZenreTec.Plugin.Action.Handlers
             if (body.Duration.HasValue)
             {
                 LogUtils.LogTrace("Check Duration");
-                var timeSectionIsNotAvailableResult = CheckTimes(body, reserve);
-                if (timeSectionIsNotAvailableResult)
+                if (ReportIfBusy(body, reserve))
                 {
                     return;
                 }
@@ -114,8 +112,7 @@ namespace ZenreTec.Plugin.Action.Handlers
                     return;
                 }
                 
-                var timeSectionIsNotAvailableResult = CheckTimes(body, reserve);
-                if (timeSectionIsNotAvailableResult)
+                if (ReportIfBusy(body, reserve))
                 {
                     return;
                 }
@@ -146,19 +143,19 @@ namespace ZenreTec.Plugin.Action.Handlers
             NotifyBookingChange(reserve);
         }
         
-        private bool CheckTimes(BookingPatchOutDtoV1 data, IReserve reserve)
+        private bool ReportIfBusy(BookingPatchOutDtoV1 data, IReserve reserve)
         {
             var tables = data.Tables != null && data.Tables.Any()
                 ? new HashSet<Guid>(data.Tables.Select(t => Guid.Parse(t.Id)))
                 : new HashSet<Guid>(reserve.Tables.Select(t => t.Id));
             var date = DateTimeUtil.GetDateTimeFromTimestampUniversalUtc(data.Date) ?? reserve.EstimatedStartTime;
             var duration = data.Duration ?? reserve.Duration.TotalMinutes;
-            var resDurationRange = date.AddMinutes(duration);
+            var end = date.AddMinutes(duration);
             var intersectReserve = PluginContext
                 .Operations.GetReserves()
                 .Where(res => res.Id != reserve.Id)
                 .Where(res => res.Tables.Any(t => tables.Contains(t.Id)))
-                .Where(res => res.EstimatedStartTime < resDurationRange && res.EstimatedStartTime + res.Duration > date)
+                .Where(res => res.EstimatedStartTime < end && res.EstimatedStartTime + res.Duration > date)
                 .Where(res => res.Status != ReserveStatus.Deleted && res.Status != ReserveStatus.Canceled)
                 .ToList();
             if (!intersectReserve.Any()) return false;
@@ -176,7 +173,7 @@ namespace ZenreTec.Plugin.Action.Handlers
                 ErrorCode = code
             };
             LogUtils.LogTrace($"Set status to Core for id {id} state = {req.State}");
-            this._grpcUtils.ChangeReserveStatus(req);
+            _grpcUtils.ChangeReserveStatus(req);
         }
         
         private static void NotifyBookingChange(IReserve reserve)
