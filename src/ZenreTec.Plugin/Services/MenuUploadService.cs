@@ -330,11 +330,11 @@ namespace ZenreTec.Plugin.Services
                 int partBytes = part.CalculateSize();
                 var partElements = 0;
 
-                AddElements(menu.PriceCategories, 4, p => p.PriceCategories, budgetBytes, ref partBytes, ref partElements, ref part, parts);
-                AddElements(menu.Sections, 6, p => p.Sections, budgetBytes, ref partBytes, ref partElements, ref part, parts);
-                AddElements(menu.Groups, 1, p => p.Groups, budgetBytes, ref partBytes, ref partElements, ref part, parts);
-                AddElements(menu.QuickMenus, 7, p => p.QuickMenus, budgetBytes, ref partBytes, ref partElements, ref part, parts);
-                AddElements(menu.Products, 2, p => p.Products, budgetBytes, ref partBytes, ref partElements, ref part, parts);
+                AddElements(menu.PriceCategories, IikoMenuPartInDtoV1.PriceCategoriesFieldNumber, p => p.PriceCategories, budgetBytes, ref partBytes, ref partElements, ref part, parts);
+                AddElements(menu.Sections, IikoMenuPartInDtoV1.SectionsFieldNumber, p => p.Sections, budgetBytes, ref partBytes, ref partElements, ref part, parts);
+                AddElements(menu.Groups, IikoMenuPartInDtoV1.GroupsFieldNumber, p => p.Groups, budgetBytes, ref partBytes, ref partElements, ref part, parts);
+                AddElements(menu.QuickMenus, IikoMenuPartInDtoV1.QuickMenusFieldNumber, p => p.QuickMenus, budgetBytes, ref partBytes, ref partElements, ref part, parts);
+                AddElements(menu.Products, IikoMenuPartInDtoV1.ProductsFieldNumber, p => p.Products, budgetBytes, ref partBytes, ref partElements, ref part, parts);
 
                 parts.Add(part);
 
