@@ -16,12 +16,12 @@ namespace ZenreTec.Plugin.Services
             var order = args.Entity;
             try
             {
-                if (ZenreTecPlugin.PremiumBonusAutoCheckinEnabled && order.Status == Resto.Front.Api.Data.Orders.OrderStatus.New)
+                if (ZenreTecPlugin.PremiumBonusAutoCheckinEnabled && order.Status == OrderStatus.New)
                 {
                     getMeBackService.TryCheckinAsync(order);
                 }
 
-                if (order.Status == Resto.Front.Api.Data.Orders.OrderStatus.Closed)
+                if (order.Status == OrderStatus.Closed)
                 {
                     getMeBackService.OnOrderClosed(order.Id);
                 }

@@ -61,8 +61,8 @@ namespace ZenreTec.Plugin.Services
                 syncDto.Employees.Add(employeeDto);
             }
 
-            var client = Utils.GrpcUtil.GetGrpcClient(channel => new IikoEmployeeServiceClient(channel));
-            client.SynchronizeEmployeesV1(syncDto, headers: Utils.MetaDataUtil.GetHwIdMetadata(_hwId),
+            var client = GrpcUtil.GetGrpcClient(channel => new IikoEmployeeServiceClient(channel));
+            client.SynchronizeEmployeesV1(syncDto, headers: MetaDataUtil.GetHwIdMetadata(_hwId),
                 deadline: DateTime.UtcNow.AddSeconds(30));
 
             Logger.LogInfo($"Iiko employees synchronized successfully: {employeesWithRoles.Count}");

@@ -27,7 +27,7 @@ namespace ZenreTec.Plugin.Services
 
 		public int SendOrderChangedWithItems(
 			IOrder order,
-			IReadOnlyDictionary<Guid, System.Collections.Generic.List<IOrder>> customerIndex)
+			IReadOnlyDictionary<Guid, List<IOrder>> customerIndex)
 		{
 			if (!HasBillOrClosedProductItems(order)) return 0;
 

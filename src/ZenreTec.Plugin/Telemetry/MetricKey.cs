@@ -41,7 +41,7 @@ namespace ZenreTec.Plugin.Telemetry
             {
                 return false;
             }
-            if (!string.Equals(Name, other.Name, System.StringComparison.Ordinal))
+            if (!string.Equals(Name, other.Name, StringComparison.Ordinal))
             {
                 return false;
             }
@@ -51,7 +51,7 @@ namespace ZenreTec.Plugin.Telemetry
             }
             for (int i = 0; i < Labels.Count; i++)
             {
-                if (!string.Equals(Labels[i], other.Labels[i], System.StringComparison.Ordinal))
+                if (!string.Equals(Labels[i], other.Labels[i], StringComparison.Ordinal))
                 {
                     return false;
                 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Com.Zenretec.Platform.Protobuf.Dto.Input;
+using ZenreTec.Plugin.Utils;
 
 namespace ZenreTec.Plugin.Telemetry
 {
@@ -68,7 +69,7 @@ namespace ZenreTec.Plugin.Telemetry
             {
                 return;
             }
-            foreach (Guid id in Utils.ReserveOrderCache.GetOrderIds(bookingId))
+            foreach (Guid id in ReserveOrderCache.GetOrderIds(bookingId))
             {
                 MarkDelivered(id, order.State);
             }
@@ -94,7 +95,7 @@ namespace ZenreTec.Plugin.Telemetry
         }
 
         /// <summary>Чистит обе карты от заказов, которых нет в живом наборе.</summary>
-        public static void Retain(System.Collections.Generic.ICollection<Guid> aliveOrderIds)
+        public static void Retain(ICollection<Guid> aliveOrderIds)
         {
             if (aliveOrderIds == null)
             {
@@ -137,7 +138,7 @@ namespace ZenreTec.Plugin.Telemetry
 
         /// <summary>Вычистить из карты заказы, которых в живом наборе нет. Двухпроходная: словарь нельзя
         /// изменять во время перечисления.</summary>
-        private static void Prune(Dictionary<Guid, OrderInDtoV1.Types.OrderState> map, System.Collections.Generic.ICollection<Guid> alive)
+        private static void Prune(Dictionary<Guid, OrderInDtoV1.Types.OrderState> map, ICollection<Guid> alive)
         {
             if (map.Count == 0)
             {
