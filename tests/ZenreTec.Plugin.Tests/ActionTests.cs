@@ -283,6 +283,36 @@ namespace ZenreTec.Plugin.Tests
         }
 
         [Fact]
+        public void UploadDiagnosticData_that_fails_stops_at_the_first_failure_and_keeps_a_zip_it_could_not_put()
+        {
+            var front = Started(data => data["deniedOperations"] = JObject.FromObject(new
+            {
+                GetHostRestaurant = new { codes = new[] { "VIEW_SETTINGS" }, localNames = new[] { "Настройки" } }
+            }));
+            DiagnosticDataUploadOutDtoV1 To(int port) => new DiagnosticDataUploadOutDtoV1 { Url = $"http://127.0.0.1:{port}/bucket/diag.zip" };
+
+            LogUtils.IsTestMode = false; // the failures are seen in the remote log
+            try
+            {
+                Send(new PlatformActionOutDtoV1 { UploadDiagnosticData = To(Server.Port + 1) });
+                WaitFor("udp", "Exporting debug data failed", "GetHostRestaurant");
+                front.Data.DeniedOperations.Clear();
+                Send(new PlatformActionOutDtoV1 { UploadDiagnosticData = To(Server.Port + 2) });
+
+                WaitFor("udp", "Export failed", $"127.0.0.1:{Server.Port + 2}");
+                Assert.Single(Calls("udp"), l => l.Contains("Upload to S3 failed"));
+            }
+            finally
+            {
+                LogUtils.IsTestMode = true;
+            }
+
+            var kept = Directory.GetFiles(AppContext.BaseDirectory, "export-*.zip");
+            Assert.Single(kept);
+            File.Delete(kept[0]);
+        }
+
+        [Fact]
         public void DiscoverGetMeBack_sends_the_credentials_GetMeBack_gives()
         {
             Started();

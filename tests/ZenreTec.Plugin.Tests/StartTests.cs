@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZenreTec.Plugin.Utils;
@@ -42,6 +43,15 @@ namespace ZenreTec.Plugin.Tests
             WaitFor("PluginManagementService/PushTelemetryV1", "sender_sent");
             Array.ForEach(Directory.GetFiles(AppContext.BaseDirectory, "export-*.zip"), File.Delete);
             ReserveOrderCache.RemoveOrder(Reserve1, linked);
+        }
+
+        [Fact]
+        public void A_config_file_that_is_not_JSON_stops_the_start_with_its_parse_error()
+        {
+            Front();
+            File.WriteAllText(ZenreTecPlugin.PluginConfigFilePath, "{ \"Host\": ");
+
+            Assert.ThrowsAny<JsonException>(() => new ZenreTecPlugin());
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using Xunit;
 using ZenreTec.Plugin.Telemetry;
 
@@ -37,6 +38,7 @@ namespace ZenreTec.Plugin.Tests
             PluginTelemetry.Add("menu_upload", 4, "outcome", "accepted");
             PluginTelemetry.Peak("latency", 10);
             var failed = PluginTelemetry.Drain();
+            Thread.Sleep(300);
             PluginTelemetry.Count("menu_upload", "outcome", "accepted");
             PluginTelemetry.Peak("latency", 3);
 
@@ -45,7 +47,8 @@ namespace ZenreTec.Plugin.Tests
 
             Assert.Equal(5, next.Counters.Single().Value);
             Assert.Equal(10, next.Peaks.Single().Value);
-            Assert.True(next.WindowSeconds >= failed.WindowSeconds);
+            // The next window runs from the failed one's start: the time the send took is not lost.
+            Assert.True(next.WindowSeconds >= failed.WindowSeconds + 0.25);
         }
     }
 }

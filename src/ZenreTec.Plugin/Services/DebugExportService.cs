@@ -30,6 +30,7 @@ namespace ZenreTec.Plugin.Services
                 try
                 {
                     var zipPath = CollectDebugDataZip(includeLogs, pluginLogsOnly);
+                    if (string.IsNullOrEmpty(zipPath)) return;
                     UploadToS3(zipPath, presignedUrl).Wait();
                     File.Delete(zipPath);
                     LogUtils.LogDebug($"Local archive deleted: {zipPath}");
@@ -127,6 +128,7 @@ namespace ZenreTec.Plugin.Services
             catch (Exception e)
             {
                 LogUtils.LogError($"Upload to S3 failed. Error message: {e.Message}");
+                throw;
             }
         }
 

@@ -161,7 +161,7 @@ namespace ZenreTec.Plugin.Telemetry
                 return;
             }
 
-            Interlocked.Exchange(ref _windowStartTicks, (DateTime.UtcNow.Ticks - (long)(snapshot.WindowSeconds * TimeSpan.TicksPerSecond)));
+            Interlocked.Add(ref _windowStartTicks, -(long)(snapshot.WindowSeconds * TimeSpan.TicksPerSecond));
 
             foreach (MetricSample sample in snapshot.Counters)
             {

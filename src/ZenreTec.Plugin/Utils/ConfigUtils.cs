@@ -23,7 +23,7 @@ namespace ZenreTec.Plugin.Utils
             catch (Exception exception)
             {
                 LogUtils.LogInternalError(exception);
-                return null;
+                throw;
             }
         }
 
